@@ -55,7 +55,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
                 throw new ArgumentException("Unsupported channel type: " + typeof(TChannel).Name + ".");
             }
 
-            return (IChannelFactory<TChannel>) new SecureRpcRequestChannelFactory(this, context);
+            return (IChannelFactory<TChannel>) (object) new SecureRpcRequestChannelFactory(this, context);
         }
 
         public override IChannelListener<TChannel> BuildChannelListener<TChannel>(BindingContext context)

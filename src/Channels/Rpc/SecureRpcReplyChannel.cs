@@ -111,6 +111,12 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
 
         public EndpointAddress LocalAddress { get; }
 
+        /// <summary>
+        /// The listener's close timeout, as .NET Framework's ChannelBase gives it; Mono's ChannelBase
+        /// leaves it unimplemented, and the request context closes with it.
+        /// </summary>
+        protected override TimeSpan DefaultCloseTimeout => ((IDefaultCommunicationTimeouts) Manager).CloseTimeout;
+
         private Message ReadMessage(TimeSpan timeout)
         {
             // A new session encoder is made for every message, so no encoder state is carried
@@ -128,7 +134,9 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
             // Encodes into a pooled buffer of at most MAX_BUFFER_SIZE bytes; a larger message
             // makes the encoder throw.
             var bytes = encoder.WriteMessage(message, Rpc.MAX_BUFFER_SIZE, _bufferManager);
-            LocalAddress.ApplyTo(message);
+            // What LocalAddress.ApplyTo does; Mono's WCF does not implement ApplyTo.
+            message.Headers.To = LocalAddress.Uri;
+            LocalAddress.Headers.AddHeadersTo(message);
             // RelatesTo carries the request's id, which the client compares with its own MessageId
             // to match the reply.
             _rpcServerHost.SendReply(message.Headers.RelatesTo, bytes.Array, bytes.Count);
@@ -208,6 +216,10 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
                 _parent.ThrowIfDisposedOrNotOpen();
                 // The write lock keeps two replies on the same context from reaching the native
                 // send at the same time.
+                // Mono's dispatcher leaves RelatesTo unset on a fault reply (its own transports
+                // set it), and the client matches the reply on it.
+                if (message.Headers.RelatesTo == null)
+                    message.Headers.RelatesTo = RequestMessage.Headers.MessageId;
                 lock (_writeLock)
                 {
                     _parent.WriteMessage(message);

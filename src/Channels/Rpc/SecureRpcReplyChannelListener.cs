@@ -57,13 +57,14 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
         }
 
         /// <summary>
-        /// Only the first accept returns a channel; every later accept returns null, which the
-        /// service model takes to mean no more channels.
+        /// An accept returns a channel while no open one was handed out; every other accept
+        /// returns null, which the service model takes to mean no more channels. Mono's dispatcher
+        /// closes the channel after each request, so the next accept gives a new one.
         /// </summary>
         protected override IReplyChannel OnAcceptChannel(TimeSpan timeout)
         {
             var address = new EndpointAddress(Uri);
-            if (_replyChannel == null)
+            if (_replyChannel == null || _replyChannel.State == CommunicationState.Closed)
             {
                 _replyChannel = new SecureRpcReplyChannel(_rpcServerHost, _bufferManager, _encoderFactory, address, this);
                 return _replyChannel;

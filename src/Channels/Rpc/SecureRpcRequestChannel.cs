@@ -36,7 +36,9 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
         public Message Request(Message message, TimeSpan timeout)
         {
             var encoder = _encoderFactory.CreateSessionEncoder();
-            RemoteAddress.ApplyTo(message);
+            // What RemoteAddress.ApplyTo does; Mono's WCF does not implement ApplyTo.
+            message.Headers.To = RemoteAddress.Uri;
+            RemoteAddress.Headers.AddHeadersTo(message);
 
             // A fresh wrapper is made per call, so calls share no native client state.
             var rpc = new RpcClientWrapper();

@@ -1,0 +1,23 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+
+namespace Torritix.Asimov.ServiceModel.Schema
+{
+    [GeneratedCode("xsd", "4.8.3928.0")]
+    [DebuggerStepThrough]
+    [DesignerCategory("code")]
+    [XmlType(Namespace = "http://www.w3.org/2003/05/soap-envelope")]
+    [Serializable]
+    public class reasontext
+    {
+        [XmlAttribute(Form = XmlSchemaForm.Qualified, Namespace = "http://www.w3.org/XML/1998/namespace")]
+        public string lang { get; set; }
+
+        [XmlText]
+        public string Value { get; set; }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Runtime.Serialization;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using Torritix.Asimov.ServiceModel.Dispatcher;
+using Xunit;
+
+namespace Torritix.Asimov.ServiceModel.Tests
+{
+    [DataContract]
+    public class CalculationFault
+    {
+        [DataMember]
+        public string Operation { get; set; }
+
+        [DataMember]
+        public int Code { get; set; }
+    }
+
+    public class CalculationException : Exception, IFaultException
+    {
+        public FaultException ToFaultException()
+        {
+            return new FaultException<CalculationFault>(new CalculationFault { Operation = "Divide", Code = 7 },
+                new FaultReason("Division by zero"), new FaultCode("Sender", new FaultCode("DivideByZero", "urn:calc")));
+        }
+    }
+
+    public class GlobalErrorHandlerTests
+    {
+        [Fact]
+        public void TypedFaultCrossesTheWireAndIsRebuilt()
+        {
+            var handler = new GlobalErrorHandler();
+            Message fault = null;
+            handler.ProvideFault(new CalculationException(), MessageVersion.Soap12WSAddressing10, ref fault);
+
+            var error = Assert.Throws<FaultException<CalculationFault>>(() => handler.AfterReceiveReply(ref fault, null));
+            Assert.Equal("Divide", error.Detail.Operation);
+            Assert.Equal(7, error.Detail.Code);
+            Assert.Equal("Division by zero", error.Reason.ToString());
+            Assert.Equal("Sender", error.Code.Name);
+            Assert.Equal("DivideByZero", error.Code.SubCode.Name);
+            Assert.Equal("urn:calc", error.Code.SubCode.Namespace);
+        }
+    }
+}
