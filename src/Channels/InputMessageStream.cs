@@ -76,8 +76,11 @@ namespace Torritix.Asimov.ServiceModel.Channels
 		private void ReadBlock(BinaryReader reader)
 		{
 			var blockHeader = BlockHeader.Read(reader, Block.Length);
-			// Any short read counts as an invalid message; it is not retried.
-			int length = reader.Read(Block, 0, blockHeader.Length);
+			// A pipe may hand a block over in several reads; only the end of the stream cuts it
+			// short, and that counts as an invalid message.
+			int length = 0, readCount;
+			while (length < blockHeader.Length && (readCount = reader.Read(Block, length, blockHeader.Length - length)) > 0)
+				length += readCount;
 			if (length != blockHeader.Length)
 				throw new InvalidMessageException(string.Format("Expected message block length {0} does not match actually read amount of data {1}", blockHeader.Length, length));
 

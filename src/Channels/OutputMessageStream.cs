@@ -7,6 +7,7 @@ namespace Torritix.Asimov.ServiceModel.Channels
 	internal sealed class OutputMessageStream : MessageStream
 	{
 		private readonly BinaryWriter _Writer;
+		private bool _IsEnded;
 
 		public sealed override bool CanRead => false;
 		public sealed override bool CanWrite => _Writer.BaseStream.CanWrite;
@@ -21,7 +22,17 @@ namespace Torritix.Asimov.ServiceModel.Channels
 		protected sealed override void Dispose(bool disposing)
 		{
 			if (disposing)
+			{
+				// The reader ends a message at a block shorter than the buffer. A message that is
+				// empty or ends on a full block gets an empty block to end it.
+				WriteBlock(_Writer);
+				if (!_IsEnded)
+				{
+					new BlockHeader(0, Block.Length).Write(_Writer);
+					_IsEnded = true;
+				}
 				_Writer.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 		public sealed override void Flush()
@@ -63,6 +74,7 @@ namespace Torritix.Asimov.ServiceModel.Channels
 			{
 				BlockHeader blockHeader = new BlockHeader(BlockIndex, Block.Length);
 				blockHeader.Write(writer);
+				_IsEnded = BlockIndex < Block.Length;
 				writer.Write(Block, 0, BlockIndex);
 				InnerPosition += BlockIndex;
 				BlockIndex = 0;

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 
@@ -12,7 +13,16 @@ namespace Torritix.Asimov.FrameworkCore.Reflection
         /// </summary>
         public static Type GetType(string name, bool throwOnError)
         {
-            Type type = Type.GetType(name, false) ?? Type.GetType(name, FindAssembly, FindType, false);
+            Type type;
+            try
+            {
+                type = Type.GetType(name, false) ?? Type.GetType(name, FindAssembly, FindType, false);
+            }
+            catch (FileLoadException)
+            {
+                // The name gives no valid assembly name, so no type has it.
+                type = null;
+            }
             if (type == null && throwOnError)
                 throw new TypeLoadException(string.Format("Unable to find type '{0}'", name));
             return type;
