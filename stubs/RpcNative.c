@@ -6,10 +6,12 @@
  *
  * A service listens on an abstract Unix domain socket named after a hash of its service name, so
  * a client and a service reach each other in one process or in two. One request is one
- * connection: the client writes the message id and the data, and the service writes its reply
- * back on the same connection. Strings arrive as UTF-16.
+ * connection: the client writes the message id and the data, a receive takes them, and the reply
+ * goes back on the same connection. Strings arrive as UTF-16.
  */
+#define _GNU_SOURCE
 #include <errno.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stddef.h>
 #include <stdint.h>
@@ -18,31 +20,30 @@
 #include <string.h>
 #include <sys/socket.h>
 #include <sys/un.h>
-#include <time.h>
 #include <unistd.h>
 
 enum { RPC_OK = 0, RPC_FAILED = -1, RPC_INVALID_ARGUMENT = -2, RPC_NOT_CONNECTED = -4, RPC_TIMEOUT = -6 };
 
-/* A request read from a client; once handed out it waits for its reply on fd. */
+/* A request read from a client, waiting for its reply on fd. */
 struct request {
     char *service;
     char *id;
     int fd;
-    int taken;
     void *data;
     uint64_t size;
     struct request *next;
 };
 
+/* A listening service; busy counts the receives under way, and the last one frees a stopped one. */
 struct server {
     char *service;
     int fd;
-    pthread_t thread;
+    int busy;
+    int stopped;
     struct server *next;
 };
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static pthread_cond_t arrived = PTHREAD_COND_INITIALIZER;
 static struct request *requests;
 static struct server *servers;
 
@@ -134,25 +135,6 @@ static struct request *read_request(int fd, const char *service)
     return NULL;
 }
 
-static void *accept_loop(void *argument)
-{
-    struct server *server = argument;
-    int fd;
-    while ((fd = accept(server->fd, NULL, NULL)) >= 0) {
-        struct request *request = read_request(fd, server->service);
-        if (!request)
-            continue;
-        pthread_mutex_lock(&lock);
-        struct request **tail = &requests;
-        while (*tail)
-            tail = &(*tail)->next;
-        *tail = request;
-        pthread_cond_broadcast(&arrived);
-        pthread_mutex_unlock(&lock);
-    }
-    return NULL;
-}
-
 int StartServer(const uint16_t *hostName, const uint16_t *serviceName, const uint16_t *capabilityName)
 {
     (void)hostName;
@@ -162,7 +144,7 @@ int StartServer(const uint16_t *hostName, const uint16_t *serviceName, const uin
     struct sockaddr_un address;
     char *service = to_utf8(serviceName);
     socklen_t length = service_address(service, &address);
-    int fd = socket(AF_UNIX, SOCK_STREAM | SOCK_CLOEXEC, 0);
+    int fd = socket(AF_UNIX, SOCK_STREAM | SOCK_CLOEXEC | SOCK_NONBLOCK, 0);
     if (fd < 0 || bind(fd, (struct sockaddr *)&address, length) != 0 || listen(fd, 64) != 0) {
         int error = errno;
         if (fd >= 0)
@@ -177,79 +159,92 @@ int StartServer(const uint16_t *hostName, const uint16_t *serviceName, const uin
     server->next = servers;
     servers = server;
     pthread_mutex_unlock(&lock);
-    pthread_create(&server->thread, NULL, accept_loop, server);
     return RPC_OK;
+}
+
+static void release_server(struct server *server)
+{
+    close(server->fd);
+    free(server->service);
+    free(server);
 }
 
 void StopServer(const uint16_t *serviceName)
 {
     char *service = to_utf8(serviceName);
     struct server *server = NULL;
+    int release = 0;
     pthread_mutex_lock(&lock);
     for (struct server **link = &servers; *link; link = &(*link)->next) {
         if (strcmp((*link)->service, service) == 0) {
             server = *link;
             *link = server->next;
+            server->stopped = 1;
+            release = server->busy == 0;
             break;
+        }
+    }
+    /* Requests not yet answered end with the service: their clients see the connection close. */
+    for (struct request **link = &requests; server && *link;) {
+        struct request *request = *link;
+        if (strcmp(request->service, service) == 0) {
+            *link = request->next;
+            free_request(request);
+        } else {
+            link = &request->next;
         }
     }
     pthread_mutex_unlock(&lock);
     if (server) {
-        shutdown(server->fd, SHUT_RDWR);
-        pthread_join(server->thread, NULL);
-        close(server->fd);
-        /* Requests not yet answered end with the service: their clients see the connection close. */
-        pthread_mutex_lock(&lock);
-        for (struct request **link = &requests; *link;) {
-            struct request *request = *link;
-            if (strcmp(request->service, service) == 0) {
-                *link = request->next;
-                free_request(request);
-            } else {
-                link = &request->next;
-            }
-        }
-        pthread_mutex_unlock(&lock);
-        free(server->service);
-        free(server);
+        shutdown(server->fd, SHUT_RDWR); /* wakes the receives under way */
+        if (release)
+            release_server(server);
     }
     free(service);
 }
 
-/* Waits up to timeoutInMs (a year or more means no limit) for a request to the service. */
+/*
+ * Waits up to timeoutInMs (beyond an int, no limit) for a request to the service; a service that
+ * is not listening has none, and the call waits out its timeout. A signal ends the wait early, as
+ * an empty one, so that the runtime can stop the thread.
+ */
 int ReceiveRpcRequest(const uint16_t *serviceName, void **data, int64_t *szData, int64_t timeoutInMs)
 {
-    struct timespec deadline;
-    int infinite = timeoutInMs >= 366LL * 24 * 3600 * 1000, result = RPC_TIMEOUT;
-    clock_gettime(CLOCK_REALTIME, &deadline);
-    if (!infinite) {
-        deadline.tv_sec += timeoutInMs / 1000;
-        deadline.tv_nsec += (timeoutInMs % 1000) * 1000000;
-        if (deadline.tv_nsec >= 1000000000) {
-            deadline.tv_sec++;
-            deadline.tv_nsec -= 1000000000;
-        }
-    }
+    int timeout = timeoutInMs > INT32_MAX ? -1 : (int)timeoutInMs, result = RPC_TIMEOUT;
     char *service = to_utf8(serviceName);
     pthread_mutex_lock(&lock);
-    for (;;) {
-        struct request *request = requests;
-        while (request && (request->taken || strcmp(request->service, service) != 0))
-            request = request->next;
-        if (request) {
-            request->taken = 1;
-            *data = request->data;
-            request->data = NULL;
-            *szData = (int64_t)request->size;
-            result = RPC_OK;
-            break;
-        }
-        if (infinite)
-            pthread_cond_wait(&arrived, &lock);
-        else if (pthread_cond_timedwait(&arrived, &lock, &deadline) == ETIMEDOUT)
-            break;
-    }
+    struct server *server = servers;
+    while (server && strcmp(server->service, service) != 0)
+        server = server->next;
+    if (server)
+        server->busy++;
     pthread_mutex_unlock(&lock);
+    if (!server) {
+        poll(NULL, 0, timeout);
+        free(service);
+        return result;
+    }
+
+    struct pollfd listening = { .fd = server->fd, .events = POLLIN };
+    int fd;
+    struct request *request;
+    if (poll(&listening, 1, timeout) == 1 && (fd = accept4(server->fd, NULL, NULL, SOCK_CLOEXEC)) >= 0 &&
+        (request = read_request(fd, service)) != NULL) {
+        *data = request->data;
+        *szData = (int64_t)request->size;
+        request->data = NULL;
+        pthread_mutex_lock(&lock);
+        request->next = requests;
+        requests = request;
+        pthread_mutex_unlock(&lock);
+        result = RPC_OK;
+    }
+
+    pthread_mutex_lock(&lock);
+    int release = --server->busy == 0 && server->stopped;
+    pthread_mutex_unlock(&lock);
+    if (release)
+        release_server(server);
     free(service);
     return result;
 }
@@ -260,7 +255,7 @@ void SendRpcReply(const uint16_t *serviceName, const uint16_t *msgId, const void
     struct request *request = NULL;
     pthread_mutex_lock(&lock);
     for (struct request **link = &requests; *link; link = &(*link)->next) {
-        if ((*link)->taken && strcmp((*link)->service, service) == 0 && strcmp((*link)->id, id) == 0) {
+        if (strcmp((*link)->service, service) == 0 && strcmp((*link)->id, id) == 0) {
             request = *link;
             *link = request->next;
             break;

@@ -43,7 +43,8 @@ namespace Torritix.Asimov.ServiceModel.Tests
             using (var factory = new ChannelFactory<ICalculator>(new SecureRpcBinding("calculator"), address))
             {
                 ICalculator client = CreateClient(factory);
-                Assert.ThrowsAny<Exception>(() => client.Divide(1, 1));
+                var error = Assert.Throws<InvalidOperationException>(() => client.Divide(1, 1));
+                Assert.Equal("NotConnected", error.Message);
             }
         }
     }
