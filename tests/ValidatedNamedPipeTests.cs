@@ -84,7 +84,7 @@ namespace Torritix.Asimov.ServiceModel.Tests
         [Theory]
         [InlineData(TransferMode.Buffered)]
         [InlineData(TransferMode.Streamed)]
-        public void PredicateSkipsAReplyThatRelatesToAnotherRequest(TransferMode mode)
+        public async Task PredicateSkipsAReplyThatRelatesToAnotherRequest(TransferMode mode)
         {
             var wanted = new UniqueId();
             Task<FlagResult<Message>> receiving = Task.Run(() => Channel(_Server, mode).ReceiveMessage(null, TransferDirection.Request, Address, Timeout,
@@ -92,7 +92,7 @@ namespace Torritix.Asimov.ServiceModel.Tests
             Send(mode, CreateMessage("other", new UniqueId()));
             Send(mode, CreateMessage("wanted", wanted));
 
-            Assert.Equal("wanted", receiving.Result.Value.GetBody<string>());
+            Assert.Equal("wanted", (await receiving).Value.GetBody<string>());
         }
 
         [Fact]
@@ -154,7 +154,7 @@ namespace Torritix.Asimov.ServiceModel.Tests
         }
 
         [Fact]
-        public void RequestChannelGetsItsReplyFromAServerUnderTheDerivedPipeName()
+        public async Task RequestChannelGetsItsReplyFromAServerUnderTheDerivedPipeName()
         {
             var address = new Uri("net.pipe://localhost/calculator-" + Guid.NewGuid().ToString("N"));
             string pipeName = PipeName(address);
@@ -178,7 +178,7 @@ namespace Torritix.Asimov.ServiceModel.Tests
                 Message answer = channel.Request(CreateMessage("9 / 3"), Timeout);
 
                 Assert.Equal("reply to 9 / 3", answer.GetBody<string>());
-                serving.Wait();
+                await serving;
                 // The factory stays open: the channel's message lock is held until the reply's
                 // stream is closed, which Mono's streamed message does not do, so a close would wait.
             }
