@@ -115,16 +115,19 @@ namespace Example
                 catch (Exception) when (ErrorHandlerBehavior.IsMono)
                 {
                     // Mono's proxy fails on a fault before any message inspector sees it: hand the
-                    // raw reply to GlobalErrorHandler, as the proxy does on .NET Framework.
+                    // raw reply to GlobalErrorHandler, as the proxy does on .NET Framework. A reply
+                    // that is no typed fault leaves the proxy's exception to be thrown.
+                    Message reply = RequestRaw(endpoint, dividend, divisor);
                     try
                     {
-                        Message reply = RequestRaw(endpoint, dividend, divisor);
                         new GlobalErrorHandler().AfterReceiveReply(ref reply, null);
                     }
                     catch (FaultException<DivisionFault> fault)
                     {
                         PrintFault(fault);
+                        return 0;
                     }
+                    throw;
                 }
                 factory.Close();
             }

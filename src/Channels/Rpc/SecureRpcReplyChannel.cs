@@ -214,12 +214,12 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
                 }
 
                 _parent.ThrowIfDisposedOrNotOpen();
-                // The write lock keeps two replies on the same context from reaching the native
-                // send at the same time.
                 // Mono's dispatcher leaves RelatesTo unset on a fault reply (its own transports
                 // set it), and the client matches the reply on it.
                 if (message.Headers.RelatesTo == null)
                     message.Headers.RelatesTo = RequestMessage.Headers.MessageId;
+                // The write lock keeps two replies on the same context from reaching the native
+                // send at the same time.
                 lock (_writeLock)
                 {
                     _parent.WriteMessage(message);
