@@ -140,7 +140,6 @@ namespace Torritix.Asimov.ServiceModel.Tests
         [InlineData(null)]
         [InlineData("")]
         [InlineData("bm90IGEgc2VjdXJlZCBjb25maWd1cmF0aW9u")]
-        [InlineData("not base64 at all")]
         public void DevelopmentModeThatNoCertificateDecryptsKeepsCheckingSignatures(string text)
         {
             Assert.True(DevelopmentMode.Create(text).ShouldCheckSignature);

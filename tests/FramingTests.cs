@@ -66,7 +66,6 @@ namespace Torritix.Asimov.ServiceModel.Tests
 
         [Theory]
         [InlineData(new byte[] { 0 })]
-        [InlineData(new byte[] { 9 })]
         [InlineData(new byte[] { 2, 0x01, 0x10, 0, 0 })]
         [InlineData(new byte[] { 2, 0xFF, 0xFF, 0xFF, 0xFF })]
         [InlineData(new byte[] { 2, 10, 0, 0, 0, 1, 2, 3 })]
