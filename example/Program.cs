@@ -155,6 +155,12 @@ namespace Example
             endpoint.EndpointBehaviors.Add(new GlobalDataContractResolverBehavior());
             endpoint.EndpointBehaviors.Add(new DevelopmentBehavior(false, new DevelopmentMode(shouldCheckSignature: true)));
             endpoint.EndpointBehaviors.Add(new ErrorHandlerBehavior());
+            // Mono's contract description leaves out the contract type's IContractBehavior
+            // attributes, which .NET Framework gathers itself: add those it does not hold.
+            if (ErrorHandlerBehavior.IsMono)
+                foreach (IContractBehavior behavior in endpoint.Contract.ContractType.GetCustomAttributes(typeof(IContractBehavior), true))
+                    if (!endpoint.Contract.Behaviors.Contains(behavior.GetType()))
+                        endpoint.Contract.Behaviors.Add(behavior);
         }
 
         /// <summary>
