@@ -42,7 +42,7 @@ namespace Torritix.Asimov.ServiceModel
 
         private static NetTcpBinding CreateNetTcp()
         {
-            return new NetTcpBinding(SecurityMode.None)
+            return new NetTcpBinding(SecurityMode.Transport)
             {
                 PortSharingEnabled = true
             };

@@ -39,6 +39,7 @@ namespace Torritix.Asimov.ServiceModel.Tests
             listener.Stop();
 
             Endpoint endpoint = EndpointFactory.Create(BindingMode.NetTcpBinding, new Uri("net.tcp://localhost:" + port + "/calculator"));
+            Assert.Equal(SecurityMode.Transport, ((NetTcpBinding) endpoint.Binding).Security.Mode);
             var host = new ServiceHost(typeof(Calculator));
             host.AddServiceEndpoint(typeof(ICalculator), endpoint.Binding, endpoint.AddressUri);
             host.Open();

@@ -89,7 +89,7 @@ namespace Torritix.Asimov.ServiceModel.Tests
             var wanted = new UniqueId();
             Task<FlagResult<Message>> receiving = Task.Run(() => Channel(_Server, mode).ReceiveMessage(null, TransferDirection.Request, Address, Timeout,
                 message => message.Headers.RelatesTo == wanted));
-            Send(mode, CreateMessage("other", new UniqueId()));
+            Send(mode, CreateMessage(new string('o', 20000), new UniqueId()));
             Send(mode, CreateMessage("wanted", wanted));
 
             Assert.Equal("wanted", (await receiving).Value.GetBody<string>());
@@ -103,6 +103,17 @@ namespace Torritix.Asimov.ServiceModel.Tests
             FlagResult<Message> result = Channel(_Server, TransferMode.Buffered, 1000).ReceiveMessage(null, TransferDirection.Request, Address, Timeout);
 
             Assert.True(result.Is<QuotaExceededException>());
+        }
+
+        [Fact]
+        public void FailedBufferedSendFreesTheMessageLock()
+        {
+            var context = new MessageSynchronizationContext();
+
+            Assert.ThrowsAny<CommunicationException>(() => Channel(_Client, TransferMode.Buffered, 1000)
+                .SendMessage(context.Lock(), TransferDirection.Response, CreateMessage(new string('x', 5000)), null, Timeout));
+
+            Assert.True(Task.Run(() => context.Lock()).Wait(Timeout));
         }
 
         [Fact]

@@ -43,8 +43,8 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
         }
 
         /// <summary>
-        /// Blocks until a request is queued; the timeout only bounds each native wait, and the loop
-        /// simply pumps again after an empty wait, so this never returns null.
+        /// Blocks until a request is queued; a native wait that ends empty, at the timeout or once
+        /// the host has stopped, gives null.
         /// </summary>
         public byte[] ReadMessage(TimeSpan timeout)
         {
@@ -64,8 +64,8 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
 
                 // Called outside the lock above; PumpMessage takes it again and holds it across
                 // the native wait, so other readers block until it returns.
-                PumpMessage(timeout);
-            } while (true);
+            } while (PumpMessage(timeout));
+            return null;
         }
 
         /// <summary>

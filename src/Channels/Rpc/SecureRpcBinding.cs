@@ -27,10 +27,6 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
 
         public TransferMode TransferMode { get; set; }
 
-        /// <summary>
-        /// Not passed on to the transport element, so setting it here has no effect on channel
-        /// limits.
-        /// </summary>
-        public long MaxReceivedMessageSize { get; set; }
+        public long MaxReceivedMessageSize { get => _transportElement.MaxReceivedMessageSize; set => _transportElement.MaxReceivedMessageSize = value; }
     }
 }

@@ -20,10 +20,9 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
         }
 
         /// <summary>
-        /// The copy keeps only CapabilityName; base transport settings such as size limits are not
-        /// carried over by this constructor.
+        /// The copy keeps CapabilityName and the base transport settings such as size limits.
         /// </summary>
-        public SecureRpcBindingElement(SecureRpcBindingElement other)
+        public SecureRpcBindingElement(SecureRpcBindingElement other) : base(other)
         {
             CapabilityName = other.CapabilityName;
         }

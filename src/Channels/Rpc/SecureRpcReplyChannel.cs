@@ -32,11 +32,10 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
             // Serializes readers so a single decode runs at a time on this channel.
             lock (_readLock)
             {
+                // Null once the timeout passes or the host stops with no request.
                 var message = ReadMessage(timeout);
                 if (message != null)
                 {
-                    // The null branch is not reached in practice, because ReadMessage throws or
-                    // blocks rather than returning null.
                     return new SecuredRpcRequestContext(message, this);
                 }
                 return null;
@@ -50,8 +49,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
 
         public bool TryReceiveRequest(TimeSpan timeout, out RequestContext context)
         {
-            // The caller's timeout is ignored and the channel default is passed instead.
-            context = ReceiveRequest(DefaultReceiveTimeout);
+            context = ReceiveRequest(timeout);
             return context != null;
         }
 
@@ -72,13 +70,9 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
             return flagResult.IsSucceeded;
         }
 
-        /// <summary>
-        /// Both Begin overloads call ReceiveRequest with the default timeout, whatever timeout is
-        /// given.
-        /// </summary>
         public IAsyncResult BeginReceiveRequest(TimeSpan timeout, AsyncCallback callback, object state)
         {
-            return TaskEx.Begin(obj => ReceiveRequest(), callback, state);
+            return TaskEx.Begin(obj => ReceiveRequest(timeout), callback, state);
         }
 
         public IAsyncResult BeginReceiveRequest(AsyncCallback callback, object state)
@@ -123,6 +117,8 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
             // between requests.
             var encoder = _encoderFactory.CreateSessionEncoder();
             var rawdata = _rpcServerHost.ReadMessage(timeout);
+            if (rawdata == null)
+                return null;
             var size = rawdata.Length;
             var bytes = new ArraySegment<byte>(rawdata, 0, size);
             return encoder.ReadMessage(bytes, _bufferManager);
@@ -131,12 +127,12 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
         private void WriteMessage(Message message)
         {
             var encoder = _encoderFactory.CreateSessionEncoder();
-            // Encodes into a pooled buffer of at most MAX_BUFFER_SIZE bytes; a larger message
-            // makes the encoder throw.
-            var bytes = encoder.WriteMessage(message, Rpc.MAX_BUFFER_SIZE, _bufferManager);
             // What LocalAddress.ApplyTo does; Mono's WCF does not implement ApplyTo.
             message.Headers.To = LocalAddress.Uri;
             LocalAddress.Headers.AddHeadersTo(message);
+            // Encodes into a pooled buffer of at most MAX_BUFFER_SIZE bytes; a larger message
+            // makes the encoder throw.
+            var bytes = encoder.WriteMessage(message, Rpc.MAX_BUFFER_SIZE, _bufferManager);
             // RelatesTo carries the request's id, which the client compares with its own MessageId
             // to match the reply.
             _rpcServerHost.SendReply(message.Headers.RelatesTo, bytes.Array, bytes.Count);

@@ -31,7 +31,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
             var encodingElement = context.BindingParameters.Remove<MessageEncodingBindingElement>();
 
             _bufferManager = BufferManager.CreateBufferManager(transportElement.MaxBufferPoolSize,
-                (int) MaxReceivedMessageSize);
+                (int) Math.Min(MaxReceivedMessageSize, int.MaxValue));
             _encoderFactory = encodingElement.CreateMessageEncoderFactory();
             Uri = context.ListenUriBaseAddress;
             // The native server is started here instead of in OnOpen, so a failed start makes the
@@ -99,6 +99,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
 
         protected override void OnAbort()
         {
+            _rpcServerHost.Stop();
         }
 
         protected override IAsyncResult OnBeginClose(TimeSpan timeout, AsyncCallback callback, object state)
@@ -108,7 +109,8 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
 
         protected override void OnClose(TimeSpan timeout)
         {
-            // Stopping the native server ends every channel that shares this host.
+            // Stopping the native server ends every channel that shares this host; abort stops it
+            // too.
             _rpcServerHost.Stop();
         }
 

@@ -82,14 +82,14 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
 
         public Message Request(Message message)
         {
-            // This overload swallows every failure and returns null instead of throwing.
+            // Failures reach the caller as they do through the overload with a timeout.
             try
             {
                 return Request(message, DefaultReceiveTimeout);
             }
             catch
             {
-                return null;
+                throw;
             }
         }
 

@@ -31,9 +31,9 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
                 }
             }
             MaxReceivedMessageSize = transportElement.MaxReceivedMessageSize;
-            // The second argument caps each pooled buffer at MaxReceivedMessageSize, which is cast
-            // to int, so sizes above int.MaxValue do not fit.
-            _bufferManager = BufferManager.CreateBufferManager(256, (int)MaxReceivedMessageSize);
+            // The second argument caps each pooled buffer at MaxReceivedMessageSize, and at
+            // int.MaxValue for a larger size.
+            _bufferManager = BufferManager.CreateBufferManager(256, (int)Math.Min(MaxReceivedMessageSize, int.MaxValue));
             // With no encoding element, _encoderFactory stays null and each created channel
             // receives null.
             if (firstOrDefault != null)

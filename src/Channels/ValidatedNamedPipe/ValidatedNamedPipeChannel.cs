@@ -172,6 +172,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
                                                 // mid-frame; the partial data is never decoded.
                                                 if (bytesRead != bytesToRead)
                                                 {
+                                                    _BufferManager.ReturnBuffer(requestBuffer);
                                                     // Returns the exception itself so channel will be faulted
                                                     // because this is an unexpected communication exception.
                                                     return new FlagResult<Message>(
@@ -206,6 +207,8 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
                                                         true,
                                                         message);
                                                 }
+                                                // A rejected message gives its buffer back.
+                                                message.Close();
                                             }
                                             while (true);
                                         }
@@ -219,22 +222,24 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
                                         // carries the releaser and leaves the pipe open; headers
                                         // are capped at MAX_HEADER_SIZE while the body is read
                                         // lazily from the pipe.
+                                        InputMessageStream stream = new InputMessageStream(
+                                            synchronizationReleaser,
+                                            _PipeStream,
+                                            true,
+                                            4096);
                                         Message message = _MessageEncoder.ReadMessage(
-                                            new InputMessageStream(
-                                                synchronizationReleaser,
-                                                _PipeStream,
-                                                true,
-                                                4096),
+                                            stream,
                                             MAX_HEADER_SIZE);
 
-                                        // A rejected streamed message is not read to its end
-                                        // before the loop starts the next read on the same pipe.
                                         if (isValid == null || isValid(message))
                                         {
                                             return new FlagResult<Message>(
                                                 true,
                                                 message);
                                         }
+                                        // A rejected streamed message is read to its end, so the
+                                        // next read starts at the next message on the same pipe.
+                                        stream.CopyTo(Stream.Null);
                                     }
                                     while (true);
                                 }
@@ -304,17 +309,16 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
                         {
                             case TransferType.Buffered:
                                 {
-                                    // Encoding happens before the releaser is entered, so no write
-                                    // slot is held while serializing; the size limit reused here
-                                    // is the receive quota, so the sender will not produce what a
-                                    // peer with the same settings would reject.
-                                    ArraySegment<byte> messageBuffer = _MessageEncoder.WriteMessage(
-                                        message,
-                                        Convert.ToInt32(_BindingElement.MaxReceivedMessageSize),
-                                        _BufferManager);
-
+                                    // The releaser is disposed even when encoding fails; the size
+                                    // limit reused here is the receive quota, so the sender will
+                                    // not produce what a peer with the same settings would reject.
                                     using (synchronizationReleaser)
                                     {
+                                        ArraySegment<byte> messageBuffer = _MessageEncoder.WriteMessage(
+                                            message,
+                                            (int) Math.Min(_BindingElement.MaxReceivedMessageSize, int.MaxValue),
+                                            _BufferManager);
+
                                         // Returns the rented buffer after writing or on a failure
                                         // in between; the null check covers an encoder that
                                         // produced no array.

@@ -108,6 +108,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
         protected override void OnAbort()
         {
             Trace.WriteLineIf(BindingElement.IsTraceEnabled, GetType().Name + " is aborted for '" + Uri.OriginalString + "' with '" + _PipeName + "' name");
+            OnClose(TimeSpan.Zero);
         }
 
         /// <summary>
@@ -229,6 +230,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
         {
             // A connection may already be waiting from an earlier wait or accept, so the queue is
             // checked first before starting a new wait.
+            var timeoutParts = new MultiPartTimeout(timeout);
             while (true)
             {
                 lock (ThisLock)
@@ -242,19 +244,20 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
                 }
 
                 // After a successful wait the loop goes back to the queue; another thread may have
-                // taken the stream, in which case this thread waits again.
-                WaitingResult waitingResult = WaitForConnection(timeout);
+                // taken the stream, in which case this thread waits again for the time left. A
+                // connection that broke while it was made is dropped, and the wait starts again.
+                WaitingResult waitingResult = WaitForConnection(timeoutParts.Next());
                 switch (waitingResult)
                 {
                     case WaitingResult.RequestReceived:
+                    case WaitingResult.CommunicationError:
                     {
                         break;
                     }
                     case WaitingResult.StreamDisposed:
-                    case WaitingResult.CommunicationError:
                     {
-                        // A null channel here tells the caller the listener is closing or the
-                        // connection failed, rather than raising an error.
+                        // A null channel here tells the caller the listener is closing, rather
+                        // than raising an error.
                         return null;
                     }
                     case WaitingResult.Timeout:

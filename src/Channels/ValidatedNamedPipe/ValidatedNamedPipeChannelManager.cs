@@ -20,10 +20,10 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
         public ValidatedNamedPipeChannelManager(ValidatedNamedPipeTransportBindingElement bindingElement,
             BindingContext bindingContext)
         {
-            // The pool is bounded by MaxBufferPoolSize and each buffer by MaxReceivedMessageSize,
-            // so a message larger than that cannot be buffered.
+            // The pool is bounded by MaxBufferPoolSize and each buffer by MaxReceivedMessageSize
+            // (at most int.MaxValue), so a message larger than that cannot be buffered.
             BufferManager = BufferManager.CreateBufferManager((long) bindingElement.MaxBufferPoolSize,
-                (int) bindingElement.MaxReceivedMessageSize);
+                (int) Math.Min(bindingElement.MaxReceivedMessageSize, int.MaxValue));
             MessageEncoderFactory = CreateMessageEncoderFactory(bindingContext);
         }
 
