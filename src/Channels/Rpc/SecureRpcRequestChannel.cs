@@ -83,14 +83,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
         public Message Request(Message message)
         {
             // Failures reach the caller as they do through the overload with a timeout.
-            try
-            {
-                return Request(message, DefaultReceiveTimeout);
-            }
-            catch
-            {
-                throw;
-            }
+            return Request(message, DefaultReceiveTimeout);
         }
 
         public IAsyncResult BeginRequest(Message message, AsyncCallback callback, object state)
