@@ -35,7 +35,7 @@ namespace Torritix.Asimov.ServiceModel.Channels
 		}
 		public sealed override int Read(byte[] buffer, int offset, int count)
 		{
-			int offset0 = offset;
+			int startOffset = offset;
 
 			while (count > 0)
 			{
@@ -52,7 +52,7 @@ namespace Torritix.Asimov.ServiceModel.Channels
 							ReadBlock(_Reader);
 							break;
 						case BlockType.SpecifiedLength:
-							return offset - offset0;
+							return offset - startOffset;
 						default:
 							throw new InvalidMessageException(string.Format("Invalid message block type {0}", _BlockHeader.Type));
 					}
@@ -66,7 +66,7 @@ namespace Torritix.Asimov.ServiceModel.Channels
 				count -= readCount;
 				offset += readCount;
 			}
-			return offset - offset0;
+			return offset - startOffset;
 		}
 		public sealed override void Write(byte[] buffer, int offset, int count)
 		{

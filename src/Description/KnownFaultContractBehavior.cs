@@ -28,20 +28,20 @@ namespace Torritix.Asimov.ServiceModel.Description
 
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
         {
-            AddResolver(endpoint.Contract);
+            AddFaults(endpoint.Contract);
         }
 
         public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
         {
-            AddResolver(endpoint.Contract);
+            AddFaults(endpoint.Contract);
         }
 
-        private int AddResolver(ContractDescription contractDescription)
+        private int AddFaults(ContractDescription contractDescription)
         {
-            return contractDescription.Operations.Count(TryAddResolver);
+            return contractDescription.Operations.Count(TryAddFaults);
         }
 
-        private bool TryAddResolver(OperationDescription operationDescription)
+        private bool TryAddFaults(OperationDescription operationDescription)
         {
             if (operationDescription != null)
             {
@@ -70,12 +70,12 @@ namespace Torritix.Asimov.ServiceModel.Description
             {
                 Type[] arguments = type.GetGenericArguments();
                 int index = type.Name.IndexOf('`');
-                string str = ((index > 0) ? type.Name.Substring(0, index) : type.Name) + "Of";
-                foreach (Type type2 in arguments)
+                string name = ((index > 0) ? type.Name.Substring(0, index) : type.Name) + "Of";
+                foreach (Type argument in arguments)
                 {
-                    str = str + "_" + TypeName(type2);
+                    name = name + "_" + TypeName(argument);
                 }
-                return str;
+                return name;
             }
             if (type.IsArray)
             {
@@ -101,8 +101,8 @@ namespace Torritix.Asimov.ServiceModel.Description
             }
             builder.Append(contractName.Name);
             builder.Append('/');
-            string str = isResponse ? (opName + "Response") : opName;
-            return CombineUriStrings(builder.ToString(), str);
+            string path = isResponse ? (opName + "Response") : opName;
+            return CombineUriStrings(builder.ToString(), path);
         }
 
         private static string CombineUriStrings(string baseUri, string path)

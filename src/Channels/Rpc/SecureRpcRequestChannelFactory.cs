@@ -19,15 +19,15 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
 
         public SecureRpcRequestChannelFactory(SecureRpcBindingElement transportElement, BindingContext context) : base(context.Binding)
         {
-            MessageEncodingBindingElement firstOrDefault = null;
+            MessageEncodingBindingElement encodingElement = null;
             // Every encoding element in the binding parameters is checked without breaking, so the
             // last match wins.
-            foreach (object be in context.BindingParameters)
+            foreach (object parameter in context.BindingParameters)
             {
-                var bee = be as MessageEncodingBindingElement;
-                if (bee != null)
+                var element = parameter as MessageEncodingBindingElement;
+                if (element != null)
                 {
-                    firstOrDefault = bee;
+                    encodingElement = element;
                 }
             }
             MaxReceivedMessageSize = transportElement.MaxReceivedMessageSize;
@@ -36,8 +36,8 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
             _bufferManager = BufferManager.CreateBufferManager(256, (int)Math.Min(MaxReceivedMessageSize, int.MaxValue));
             // With no encoding element, _encoderFactory stays null and each created channel
             // receives null.
-            if (firstOrDefault != null)
-                _encoderFactory = firstOrDefault.CreateMessageEncoderFactory();
+            if (encodingElement != null)
+                _encoderFactory = encodingElement.CreateMessageEncoderFactory();
         }
 
         #endregion

@@ -51,11 +51,11 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
 
 			// The handle is shown as zero-padded hex matching the pointer width: 8 digits on
 			// 32-bit, 16 on 64-bit.
-			var namedPipeHandle0 = namedPipeHandle.ToString(
+			var handleText = namedPipeHandle.ToString(
 				IntPtr.Size == sizeof(int) ? "x8" :
 				IntPtr.Size == sizeof(long) ? "x16" :
 				"x");
-			throw new System.ArgumentException("Unable to retrieve a process ID for the named pipe handle 0x" + namedPipeHandle0);
+			throw new System.ArgumentException("Unable to retrieve a process ID for the named pipe handle 0x" + handleText);
 		}
 
 		public void Dispose()
@@ -66,19 +66,19 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
 
 		private string GetClientPath()
 		{
-			var building = new StringBuilder(261);
-			var capacity = building.Capacity;
+			var pathBuilder = new StringBuilder(261);
+			var capacity = pathBuilder.Capacity;
 
 			// The buffer doubles on ERROR_INSUFFICIENT_BUFFER until the path fits (261, 522, 1044,
 			// ...). Any other error throws.
-			while (!Kernel.QueryFullProcessImageName(Process.Handle, 0, building, ref capacity))
+			while (!Kernel.QueryFullProcessImageName(Process.Handle, 0, pathBuilder, ref capacity))
 			{
 				var error = Kernel.GetLastError();
 
 				if (error == ERROR_INSUFFICIENT_BUFFER)
 				{
-					building = new StringBuilder(building.Capacity * 2);
-					capacity = building.Capacity;
+					pathBuilder = new StringBuilder(pathBuilder.Capacity * 2);
+					capacity = pathBuilder.Capacity;
 				}
 				else
 				{
@@ -86,7 +86,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
 				}
 			}
 
-			return building.ToString();
+			return pathBuilder.ToString();
 		}
 	}
 }

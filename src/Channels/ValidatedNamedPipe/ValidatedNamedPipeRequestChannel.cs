@@ -122,13 +122,13 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
             {
                 // One timeout covers both the send and the receive, so the receive gets whatever
                 // the send left.
-                var that = new MultiPartTimeout(timeout);
+                var timeoutParts = new MultiPartTimeout(timeout);
                 // Sending takes no releaser; the lock stays held through the receive that follows.
-                _Channel.SendMessage(null, TransferDirection.Request, message, RemoteAddress.Uri, that.Next());
+                _Channel.SendMessage(null, TransferDirection.Request, message, RemoteAddress.Uri, timeoutParts.Next());
 
                 var result = _Channel.ReceiveMessage(synchronizationReleaser, TransferDirection.Response,
                     RemoteAddress.Uri,
-                    that.Next(), validateMessage => validateMessage.Headers.RelatesTo == message.Headers.MessageId);
+                    timeoutParts.Next(), validateMessage => validateMessage.Headers.RelatesTo == message.Headers.MessageId);
                 result.ThrowIfException();
 
                 return result.Value;
