@@ -42,7 +42,7 @@ namespace Torritix.Asimov.ServiceModel.Dispatcher
             }
             else
             {
-                throw new InvalidOperationException(string.Format("{0} ({1}) is not supported for providing a fault", (object)nameof(MessageVersion), (object)version));
+                throw new InvalidOperationException(string.Format("{0} ({1}) is not supported for providing a fault", nameof(MessageVersion), version));
             }
         }
 
@@ -58,15 +58,14 @@ namespace Torritix.Asimov.ServiceModel.Dispatcher
 
         public void AfterReceiveReply(ref Message reply, object correlationState)
         {
-            Message localReply = reply;
-            if (localReply.IsFault)
+            if (reply.IsFault)
             {
-                MessageHeaders objHeaders = localReply.Headers;
+                MessageHeaders objHeaders = reply.Headers;
                 int intDetailTypeFullNameIndex = objHeaders.FindHeader(DETAIL_TYPE_FULL_NAME_NAME, HEADER_NAMESPACE);
                 if (0 <= intDetailTypeFullNameIndex)
                 {
                     using (XmlDictionaryReader readerDetailTypeFullName = objHeaders.GetReaderAtHeader(intDetailTypeFullNameIndex))
-                    using (XmlDictionaryReader readerFault = localReply.GetReaderAtBodyContents())
+                    using (XmlDictionaryReader readerFault = reply.GetReaderAtBodyContents())
                     {
                         XmlSerializer objSerializerFault = new XmlSerializer(typeof(Fault));
                         Fault objFault = (Fault)objSerializerFault.Deserialize(readerFault);

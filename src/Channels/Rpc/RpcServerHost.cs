@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Xml;
 using Torritix.Asimov.FrameworkCore.Threading;
 using Torritix.Asimov.FrameworkCore.Unmanaged;
@@ -97,29 +96,23 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
         {
             lock (_messageReadyQueue)
             {
-                var serverName = Encoding.ASCII.GetBytes(_serviceName);
-                using (var unmanagedServerName = new HGlobalBuffer(serverName.Length))
+                IntPtr pData;
+                long szData;
+                var result = RpcNative.ReceiveRpcRequest(_serviceName, out pData, out szData,
+                    ToStlMilliseconds(timeout));
+                if (result == 0)
                 {
-                    Marshal.Copy(serverName, 0, unmanagedServerName, serverName.Length);
+                    // The reply is copied into managed memory before Release, because the
+                    // native buffer is not valid after it is released.
+                    var msg = new byte[szData];
+                    Marshal.Copy(pData, msg, 0, (int)szData);
+                    RpcNative.Release(pData);
+                    pData = IntPtr.Zero;
 
-                    IntPtr pData;
-                    long szData;
-                    var result = RpcNative.ReceiveRpcRequest(_serviceName, out pData, out szData,
-                        ToStlMilliseconds(timeout));
-                    if (result == 0)
-                    {
-                        // The reply is copied into managed memory before Release, because the
-                        // native buffer is not valid after it is released.
-                        var msg = new byte[szData];
-                        Marshal.Copy(pData, msg, 0, (int)szData);
-                        RpcNative.Release(pData);
-                        pData = IntPtr.Zero;
-
-                        // Appends at the tail, while ReadMessage takes from the head, so requests
-                        // are handed out in arrival order.
-                        _messageReadyQueue.Add(new KeyValuePair<string, byte[]>(_serviceName, msg));
-                        return true;
-                    }
+                    // Appends at the tail, while ReadMessage takes from the head, so requests
+                    // are handed out in arrival order.
+                    _messageReadyQueue.Add(new KeyValuePair<string, byte[]>(_serviceName, msg));
+                    return true;
                 }
             }
 

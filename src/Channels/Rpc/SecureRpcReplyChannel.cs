@@ -119,8 +119,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.Rpc
             var rawdata = _rpcServerHost.ReadMessage(timeout);
             if (rawdata == null)
                 return null;
-            var size = rawdata.Length;
-            var bytes = new ArraySegment<byte>(rawdata, 0, size);
+            var bytes = new ArraySegment<byte>(rawdata, 0, rawdata.Length);
             return encoder.ReadMessage(bytes, _bufferManager);
         }
 

@@ -344,8 +344,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
                             {
                                 // Only for tracing: the native state and instance count are
                                 // logged, and the native result is recorded rather than checked.
-                                NativeResult result;
-                                result = new NativeResult(
+                                NativeResult result = new NativeResult(
                                     Kernel.GetNamedPipeHandleState(
                                         pipeStreamNode.Value.SafePipeHandle.DangerousGetHandle(),
                                         out uint state,

@@ -22,7 +22,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
         {
             // The pool is bounded by MaxBufferPoolSize and each buffer by MaxReceivedMessageSize
             // (at most int.MaxValue), so a message larger than that cannot be buffered.
-            BufferManager = BufferManager.CreateBufferManager((long) bindingElement.MaxBufferPoolSize,
+            BufferManager = BufferManager.CreateBufferManager(bindingElement.MaxBufferPoolSize,
                 (int) Math.Min(bindingElement.MaxReceivedMessageSize, int.MaxValue));
             MessageEncoderFactory = CreateMessageEncoderFactory(bindingContext);
         }

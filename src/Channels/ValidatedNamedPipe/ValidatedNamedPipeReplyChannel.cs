@@ -304,10 +304,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
                     return new FlagResult<RequestContext>(message.Value.Exception);
                 }
 
-                {
-                    var receivedMessage = message.Value.Value;
-                    receivedMessage?.Pipe(AppendClientInfo);
-                }
+                message.Value.Value?.Pipe(AppendClientInfo);
 
                 _MessageQueue.Enqueue(message.Value);
             }
