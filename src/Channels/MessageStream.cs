@@ -12,7 +12,7 @@ namespace Torritix.Asimov.ServiceModel.Channels
 		/// <summary>
 		/// Both ends must use the same block size, because full blocks carry no length on the wire.
 		/// </summary>
-		protected const int DEFAULT_BLOCK_SIZE = 4096;
+		internal const int DEFAULT_BLOCK_SIZE = 4096;
 
 		private readonly MessageSynchronizationReleaser _SynchronizationReleaser;
 

@@ -226,7 +226,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
                                             synchronizationReleaser,
                                             _PipeStream,
                                             true,
-                                            4096);
+                                            MessageStream.DEFAULT_BLOCK_SIZE);
                                         Message message = _MessageEncoder.ReadMessage(
                                             stream,
                                             MAX_HEADER_SIZE);
@@ -363,7 +363,7 @@ namespace Torritix.Asimov.ServiceModel.Channels.ValidatedNamedPipe
                                         synchronizationReleaser,
                                         _PipeStream,
                                         true,
-                                        4096))
+                                        MessageStream.DEFAULT_BLOCK_SIZE))
                                     {
                                         _MessageEncoder.WriteMessage(
                                             message,
