@@ -15,8 +15,14 @@ namespace Torritix.Asimov.Interop
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
         public static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder exeName, ref int size);
 
-        [DllImport("kernel32.dll")]
-        public static extern uint GetLastError();
+        /// <summary>
+        /// The error that the last import marked SetLastError saved; a direct GetLastError import
+        /// could see it overwritten by the runtime in between.
+        /// </summary>
+        public static uint GetLastError()
+        {
+            return (uint) Marshal.GetLastWin32Error();
+        }
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "GetNamedPipeHandleStateW")]
         public static extern bool GetNamedPipeHandleState(IntPtr pipe, out uint state, out uint curInstances,
